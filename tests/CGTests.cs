@@ -5,7 +5,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -98,7 +97,7 @@ namespace tests
             try
             {
                 string json = "{\"version\":\"1\",\"authKey\":\"KEY42\",\"files\":["
-                    + "{\"fileName\":\"run.sh\",\"zipName\":\"run.gz\",\"folderName\":\"bin\",\"md5\":\"" + Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(script))) + "\"},"
+                    + "{\"fileName\":\"run.sh\",\"zipName\":\"run.gz\",\"folderName\":\"bin\",\"md5\":\"" + CG.checkMD5(Path.Combine("bin", "run.sh")) + "\"},"
                     + "{\"fileName\":\"b.txt\",\"zipName\":\"b.gz\",\"folderName\":\".\",\"md5\":\"x\"},"
                     + "{\"fileName\":\"c.txt\",\"zipName\":\"c.gz\",\"folderName\":\"sub/deep\",\"md5\":\"x\"},"
                     + "{\"fileName\":\"d.txt\",\"zipName\":\"d.gz\",\"folderName\":\"../" + outside + "\",\"md5\":\"x\"},"
