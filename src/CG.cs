@@ -50,6 +50,7 @@ namespace lib
 
         public static HashDataGroups hashData;
         static int length = 0;
+        static int retries = 0;
 
         public static void GetJson(string h, string a, string cl, string an)
         {
@@ -173,10 +174,18 @@ namespace lib
         {
             if (e.Cancelled || e.Error != null)
             {
-                NextUpdate(length);
-
+                loadInfo = e.Error?.Message ?? "CANCELLED";
+                UppdateProgress();
+                if (retries < 2)
+                {
+                    retries++;
+                    NextUpdate(length);
+                    return;
+                }
+                retries = 0;
                 return;
             }
+            retries = 0;
             loadInfo = "";
             UppdateProgress();
 
@@ -195,7 +204,16 @@ namespace lib
 
             UpdateStatus("UNZIP", hashData.files.Length, length+1);
 
-            await Decompress(fileToDecompress, fileName);
+            try
+            {
+                await Decompress(fileToDecompress, fileName);
+            }
+            catch (Exception ex)
+            {
+                loadInfo = ex.Message;
+                UppdateProgress();
+                return;
+            }
 
             File.Delete("Temp" + Path.DirectorySeparatorChar + hashData.files[length].zipName);
 

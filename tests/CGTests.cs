@@ -5,6 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -144,6 +145,55 @@ namespace tests
                     Thread.Sleep(100);
                 }
                 Assert.Equal("-version KEY42\n", File.ReadAllText("started.txt"));
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(original);
+            }
+        }
+
+        [Fact]
+        public void UpdateStartStopsWhenAFileCannotBeFetchedOrUnpacked()
+        {
+            string original = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(TempFolder());
+            try
+            {
+                int gone = 0;
+                string host = Serve(path =>
+                {
+                    if (path.EndsWith(".json"))
+                    {
+                        string zip = Path.GetFileNameWithoutExtension(path) + ".gz";
+                        return Encoding.UTF8.GetBytes("{\"files\":[{\"fileName\":\"a.txt\",\"zipName\":\"" + zip + "\",\"folderName\":\".\",\"md5\":\"x\"}]}");
+                    }
+                    gone += path == "/app/myapp/gone.gz" ? 1 : 0;
+                    return path == "/app/myapp/bad.gz" ? Encoding.UTF8.GetBytes("not gzip") : null;
+                });
+                bool closed = false;
+                CG.closed += () => closed = true;
+                // CG keeps its place in the list in a static field: start from the top.
+                typeof(CG).GetField("length", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0);
+
+                CG.GetJson(host, "myapp", "gone.json", "none");
+                CG.UpdateStart();
+                for (int i = 0; i < 100 && gone < 3; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(500);
+                Assert.Equal(3, gone);
+
+                CG.GetJson(host, "myapp", "bad.json", "none");
+                CG.UpdateStart();
+                for (int i = 0; i < 100 && !(CG.loadContent.StartsWith("UNZIP") && CG.loadInfo != ""); i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(500);
+                Assert.StartsWith("UNZIP", CG.loadContent);
+                Assert.NotEqual("", CG.loadInfo);
+                Assert.False(closed);
             }
             finally
             {
