@@ -72,7 +72,7 @@ namespace lib
             a.Start();
 
         }
-        static void UppdateProgress()
+        static void UpdateProgress()
         {
 
             updateTime?.Invoke();
@@ -94,7 +94,7 @@ namespace lib
             {
                 loadContent = "COMPLITED";
 
-                UppdateProgress();
+                UpdateProgress();
 
                 Process.Start("bin" + Path.DirectorySeparatorChar + appName, "-version " + hashData.authKey);
 
@@ -175,7 +175,7 @@ namespace lib
             if (e.Cancelled || e.Error != null)
             {
                 loadInfo = e.Error?.Message ?? "CANCELLED";
-                UppdateProgress();
+                UpdateProgress();
                 if (retries < 2)
                 {
                     retries++;
@@ -187,7 +187,7 @@ namespace lib
             }
             retries = 0;
             loadInfo = "";
-            UppdateProgress();
+            UpdateProgress();
 
             UNZIP();
 
@@ -211,7 +211,7 @@ namespace lib
             catch (Exception ex)
             {
                 loadInfo = ex.Message;
-                UppdateProgress();
+                UpdateProgress();
                 return;
             }
 
@@ -234,7 +234,7 @@ namespace lib
             loadInfo = e.ProgressPercentage.ToString() + "%";
 
 
-            UppdateProgress();
+            UpdateProgress();
         }
 
 
@@ -282,7 +282,7 @@ namespace lib
             progressMax = max;
             progressValue = value;
 
-            UppdateProgress();
+            UpdateProgress();
         }
     }
 }
