@@ -68,8 +68,7 @@ namespace lib
 
         public static void UpdateStart()
         {
-            Thread a = new Thread(StartUpdate);
-            a.Start();
+            new Thread(StartUpdate).Start();
 
         }
         static void UpdateProgress()
@@ -163,10 +162,9 @@ namespace lib
         public static void DownLoadFileInBackground(string address, string file)
         {
             WebClient client = new WebClient();
-            Uri uri = new Uri(address);
-            client.DownloadProgressChanged += new DownloadProgressChangedEventHandler(DownloadProgressCallback);
-            client.DownloadFileCompleted += new AsyncCompletedEventHandler(DownloadCompletedCallback);
-            client.DownloadFileAsync(uri, file);
+            client.DownloadProgressChanged += DownloadProgressCallback;
+            client.DownloadFileCompleted += DownloadCompletedCallback;
+            client.DownloadFileAsync(new Uri(address), file);
 
         }
 
