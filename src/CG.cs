@@ -123,7 +123,7 @@ namespace lib
                 {
                     File.Delete(fileName);
 
-                    DownLoadFileInBackground(host + "/app/" + app + "/" + hashData.files[i].zipName, "Temp" + Path.DirectorySeparatorChar + hashData.files[i].zipName);
+                    DownLoadFileInBackground(host + "/app/" + app + "/" + hashData.files[i].zipName, zipPath);
                     return;
                 }
             }
@@ -131,7 +131,7 @@ namespace lib
             {
 
 
-                DownLoadFileInBackground(host + "/app/" + app + "/" + hashData.files[i].zipName, "Temp" + Path.DirectorySeparatorChar + hashData.files[i].zipName);
+                DownLoadFileInBackground(host + "/app/" + app + "/" + hashData.files[i].zipName, zipPath);
                 return;
             }
             length++;
